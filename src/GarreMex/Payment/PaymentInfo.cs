@@ -1,0 +1,8 @@
+namespace GarreMex.Payment;
+
+public class PaymentInfo
+{
+    public decimal Amount;
+    public string Currency;
+    public Languages Language;
+}

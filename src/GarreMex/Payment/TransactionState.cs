@@ -1,0 +1,8 @@
+namespace GarreMex.Payment;
+
+public enum TransactionState
+{
+    ConfirmedSuccess,
+    Pending,
+    Failed,
+}
