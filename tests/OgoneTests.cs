@@ -55,6 +55,14 @@ public class OgoneTests
 
     private static string Callback(string query, string signedText) => $"callback?{query}&SHASIGN={Sign(signedText)}";
 
+    private static TransactionInfo HandleCallback(string query, string signedText)
+    {
+        TransactionInfo info = null;
+        new Gateway { OnTransaction = transaction => info = transaction }
+            .HandleCallback(new HttpRequest("GET", "/" + Callback(query, signedText)));
+        return info;
+    }
+
     private static Task<HttpResponseMessage> Get(string path) => _Client.GetAsync(_Listen + path);
 
     [Fact]
@@ -114,11 +122,8 @@ public class OgoneTests
     [InlineData("0", TransactionState.Failed)]
     public void StatusCodesGiveTheirStates(string status, TransactionState state)
     {
-        TransactionInfo info = null;
-        var gateway = new Gateway { OnTransaction = transaction => info = transaction };
-
-        gateway.HandleCallback(new HttpRequest("GET", "/" + Callback($"orderID=C1&PAYID=1&STATUS={status}&amount=1&TRXDATE=12/13/26",
-            $"AMOUNT=1{SHAOut}ORDERID=C1{SHAOut}PAYID=1{SHAOut}STATUS={status}{SHAOut}TRXDATE=12/13/26{SHAOut}")));
+        var info = HandleCallback($"orderID=C1&PAYID=1&STATUS={status}&amount=1&TRXDATE=12/13/26",
+            $"AMOUNT=1{SHAOut}ORDERID=C1{SHAOut}PAYID=1{SHAOut}STATUS={status}{SHAOut}TRXDATE=12/13/26{SHAOut}");
 
         Assert.Equal(state, info.State);
     }
@@ -126,11 +131,8 @@ public class OgoneTests
     [Fact]
     public void FieldWithoutAValueIsLeftOutOfTheSignedText()
     {
-        TransactionInfo info = null;
-        var gateway = new Gateway { OnTransaction = transaction => info = transaction };
-
-        gateway.HandleCallback(new HttpRequest("GET", "/" + Callback("orderID=D1&BRAND=&PAYID=1&STATUS=9&amount=1&TRXDATE=12/13/26",
-            $"AMOUNT=1{SHAOut}ORDERID=D1{SHAOut}PAYID=1{SHAOut}STATUS=9{SHAOut}TRXDATE=12/13/26{SHAOut}")));
+        var info = HandleCallback("orderID=D1&BRAND=&PAYID=1&STATUS=9&amount=1&TRXDATE=12/13/26",
+            $"AMOUNT=1{SHAOut}ORDERID=D1{SHAOut}PAYID=1{SHAOut}STATUS=9{SHAOut}TRXDATE=12/13/26{SHAOut}");
 
         Assert.Equal("D1", info.ID);
     }
