@@ -235,15 +235,15 @@ namespace Payment.Ogone
 				case "9":
 					return TransactionInfo.States.Success;
 
-				// Declined
+				// Waiting
 				case "51":
 				case "91":
-					return TransactionInfo.States.Failed;
+					return TransactionInfo.States.Pending;
 
 				// Waiting
 				case "52":
 				case "92":
-					return TransactionInfo.States.Failed;
+					return TransactionInfo.States.Pending;
 
 				// Cancelled
 				case "1":
