@@ -40,7 +40,7 @@ public class Gateway : IGateway
 
     public TransactionResult StartPayment(StartPaymentRequest request)
     {
-        request.Forward($"{GatewayURL}{"?"}{GetRequestText(request, "&")}SHASIGN={Tools.SHA1HashStringForString(GetRequestText(request, SHAIn))}");
+        request.Forward($"{GatewayURL}?{GetRequestText(request, "&")}SHASIGN={Tools.SHA1HashStringForString(GetRequestText(request, SHAIn))}");
 
         return new TransactionDelegated();
     }
@@ -51,7 +51,7 @@ public class Gateway : IGateway
 
         var id = action["orderid"];
 
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
 
         var shaOut = SHAOut;
 
@@ -91,7 +91,7 @@ public class Gateway : IGateway
 
         var returnUrl = request.ReturnUrl;
 
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
         Tools.EncodeVal(text, "ACCEPTURL=", returnUrl, delimiter);
         Tools.EncodeVal(text, "AMOUNT=", amount, delimiter);
         Tools.EncodeVal(text, "CURRENCY=", payment.Currency ?? this.Currency, delimiter);
