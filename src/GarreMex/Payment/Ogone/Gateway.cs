@@ -53,8 +53,6 @@ public class Gateway : IGateway
 
         var text = new StringBuilder();
 
-        var shaOut = SHAOut;
-
         string shaSignature = null;
 
         foreach (var pair in action.GetParameters().OrderBy(pair => pair.Key))
@@ -62,7 +60,7 @@ public class Gateway : IGateway
             if (string.Equals(pair.Key, SHASignFieldName, StringComparison.OrdinalIgnoreCase))
                 shaSignature = pair.Value;
             else
-                Tools.EncodeVal(text, pair.Key.ToUpper() + "=", pair.Value, shaOut);
+                Tools.EncodeVal(text, pair.Key.ToUpper() + "=", pair.Value, SHAOut);
         }
 
         if (Tools.SHA1HashStringForString(text.ToString()) != shaSignature)
